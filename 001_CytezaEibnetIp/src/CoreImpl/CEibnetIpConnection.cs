@@ -31,7 +31,9 @@ namespace Cyteza.EibnetIp.CoreImpl
             /// <summary>The server side (KNXnet/IP router or device) closed the connection.</summary>
             ServerDisconnected = 3,
             /// <summary>The connection is up and running.</summary>
-            Connected = 4
+            Connected = 4,
+            /// <summary>The device has been found, but no connection has been made to it.</summary>
+            Discovered = 5
         };
 
         private const int m_nDefaultHeartbeatTime = 60;		// default time between two check whether the connection is(still) alive in seconds

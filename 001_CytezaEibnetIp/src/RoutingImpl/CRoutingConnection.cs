@@ -170,7 +170,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
                             {
                                 switch (Header.ServiceType)
                                 {
-                                    case SvcType.RoutingIndication:
+                                    case SvcType.s_RoutingIndication:
                                         CRoutingIndication routingInd;
                                         routingInd = new CRoutingIndication(abyMsg);
                                         if (OnRoutingInd != null)
@@ -180,7 +180,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
                                             OnRoutingInd((IPEndPoint)RemoteEP, routingInd.Body.cEMIData.cEmiTel);
                                         }
                                         break;
-                                    case SvcType.RoutingLostMessage:
+                                    case SvcType.s_RoutingLostMessage:
                                         CRoutingLostMessage routingLostInd;
                                         routingLostInd = new CRoutingLostMessage(abyMsg);
                                         if (OnRoutingLostMessageInd != null)
