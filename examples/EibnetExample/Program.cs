@@ -1,0 +1,57 @@
+using System;
+using System.Net;
+using System.Threading;
+using Cyteza.cEMI;
+using Cyteza.EibnetIp.CoreImpl;
+using Cyteza.EibnetIp.Types;
+
+namespace EibnetExample
+{
+    /// <summary>
+    /// Short uses of the library, one command each.
+    /// </summary>
+    class Program
+    {
+        // L_Data.req to group 1/1/1, GroupValueWrite 1
+        static readonly byte[] GroupWrite = { 0x11, 0x00, 0xBC, 0xE0, 0x00, 0x00, 0x09, 0x01, 0x01, 0x00, 0x81 };
+
+        static int Main(string[] args)
+        {
+            string command = args.Length > 0 ? args[0] : "";
+            switch (command)
+            {
+                case "tunnel":
+                    if (args.Length == 3)
+                    {
+                        Tunnel(IPAddress.Parse(args[1]), int.Parse(args[2]));
+                        return 0;
+                    }
+                    break;
+            }
+            Console.Error.WriteLine("usage: EibnetExample tunnel <address> <port>");
+            return 2;
+        }
+
+        static string Hex(byte[] data)
+        {
+            return BitConverter.ToString(data).Replace('-', ' ');
+        }
+
+        /// <summary>
+        /// Connects a tunnel, writes one group telegram, prints what comes back and disconnects.
+        /// </summary>
+        static void Tunnel(IPAddress address, int port)
+        {
+            CTunnelingConnection con = new CTunnelingConnection(new CIpv4Hpai(address, port));
+            con.OnReceiveData += (source, telegram) => Console.WriteLine("received " + Hex(telegram.Data));
+            con.Connect();
+            Console.WriteLine("connected to " + con.ConfigEP + ", channel " + con.CommunicationChannelId
+                + ", individual address 0x" + con.IndividualAddress.ToString("X4"));
+            Console.WriteLine("writing " + Hex(GroupWrite));
+            con.Write(GroupWrite);
+            Thread.Sleep(1000);
+            con.Disconnect();
+            Console.WriteLine("state " + con.State);
+        }
+    }
+}
