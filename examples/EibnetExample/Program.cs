@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading;
 using Cyteza.cEMI;
 using Cyteza.EibnetIp.CoreImpl;
+using Cyteza.EibnetIp.DeviceManagementImpl;
 using Cyteza.EibnetIp.Types;
 
 namespace EibnetExample
@@ -27,8 +28,15 @@ namespace EibnetExample
                         return 0;
                     }
                     break;
+                case "props":
+                    if (args.Length == 3)
+                    {
+                        Props(IPAddress.Parse(args[1]), int.Parse(args[2]));
+                        return 0;
+                    }
+                    break;
             }
-            Console.Error.WriteLine("usage: EibnetExample tunnel <address> <port>");
+            Console.Error.WriteLine("usage: EibnetExample tunnel|props <address> <port>");
             return 2;
         }
 
@@ -52,6 +60,23 @@ namespace EibnetExample
             Thread.Sleep(1000);
             con.Disconnect();
             Console.WriteLine("state " + con.State);
+        }
+
+        /// <summary>
+        /// Reads a few parameters of the gateway, writes its individual address and reads it back.
+        /// </summary>
+        static void Props(IPAddress address, int port)
+        {
+            CDeviceManagement dm = new CDeviceManagement(new CIpv4Hpai(address, port));
+            dm.Open();
+            Console.WriteLine("individual address 0x" + dm.ReadEibnetIpProperty(CytezaPropertyId.PID_CYTEZA_INDIVIDUAL_ADDRESS)._PT_UNSIGNED_INT.ToString("X4"));
+            long ip = dm.ReadEibnetIpProperty(CytezaPropertyId.PID_CURRENT_IP_ADDRESS)._PT_UNSIGNED_LONG;
+            Console.WriteLine("current IP address " + new IPAddress(new byte[] { (byte)(ip >> 24), (byte)(ip >> 16), (byte)(ip >> 8), (byte)ip }));
+            Console.WriteLine("MAC " + Hex(dm.ReadEibnetIpProperty(CytezaPropertyId.PID_MAC_ADDRESS)._PT_GENERIC_06));
+            Console.WriteLine("friendly name " + System.Text.Encoding.ASCII.GetString(dm.ReadEibnetIpProperty(CytezaPropertyId.PID_FRIENDLY_NAME).Data).TrimEnd('\0'));
+            dm.WriteEibnetIpProperty(CytezaPropertyId.PID_CYTEZA_INDIVIDUAL_ADDRESS, 1, 0x1105);
+            Console.WriteLine("individual address after writing 0x1105: 0x" + dm.ReadEibnetIpProperty(CytezaPropertyId.PID_CYTEZA_INDIVIDUAL_ADDRESS)._PT_UNSIGNED_INT.ToString("X4"));
+            dm.Close();
         }
     }
 }

@@ -137,12 +137,12 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
             pd.Info = Info;
             if (Info != null)
             {
-                // Reads one element at index 1. pd.Data is the whole cEMI reply, and stays unset
-                // on timeout.
+                // Reads one element at index 1. pd.Data is the value part of the cEMI reply, and
+                // stays unset on timeout.
                 byte[] _PropData = Connection.ReadProperty(Convert.ToUInt16(InterfaceObjType),
                     Convert.ToByte(PropId), 1, 1);
                 if (_PropData != null)
-                    pd.Data = _PropData;
+                    pd.Data = new Cyteza.cEMI.cEmiTelegram(_PropData).PropertyData;
             }
             return pd;
         }

@@ -179,9 +179,8 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
         public void ReadProperty(ref byte byData, byte byPropertyId, int nNumberOfElements, int nStartIndex)
         {
             byte[] t;
-            t = ReadProperty(byPropertyId, nNumberOfElements, nStartIndex);
-            // A timeout or any reply whose length is not 1 leaves byData unchanged. This checks
-            // the length of the whole reply, not of its value field.
+            t = ReadPropertyData(byPropertyId, nNumberOfElements, nStartIndex);
+            // A timeout or any reply whose value is not 1 byte long leaves byData unchanged.
             if (t != null && t.Length == 1)
             {
                 byData = t[0];
