@@ -35,8 +35,11 @@ namespace EibnetExample
                         return 0;
                     }
                     break;
+                case "search":
+                    Search(args.Length > 1 ? new CDeviceEnumerator(IPAddress.Parse(args[1])) : new CDeviceEnumerator());
+                    return 0;
             }
-            Console.Error.WriteLine("usage: EibnetExample tunnel|props <address> <port>");
+            Console.Error.WriteLine("usage: EibnetExample tunnel|props <address> <port> | search [<local address>]");
             return 2;
         }
 
@@ -77,6 +80,26 @@ namespace EibnetExample
             dm.WriteEibnetIpProperty(CytezaPropertyId.PID_CYTEZA_INDIVIDUAL_ADDRESS, 1, 0x1105);
             Console.WriteLine("individual address after writing 0x1105: 0x" + dm.ReadEibnetIpProperty(CytezaPropertyId.PID_CYTEZA_INDIVIDUAL_ADDRESS)._PT_UNSIGNED_INT.ToString("X4"));
             dm.Close();
+        }
+
+        /// <summary>
+        /// Lists the devices that answer a search and prints the description of the first one.
+        /// </summary>
+        static void Search(CDeviceEnumerator enumerator)
+        {
+            enumerator.Enumerate();
+            Console.WriteLine(enumerator.Count + " device(s) found");
+            foreach (DeviceInfo info in enumerator)
+            {
+                Console.WriteLine("  " + info.DeviceFriendlyName + " at " + info.RemoteConfigEP + ", MAC " + Hex(info.MacAddress));
+            }
+            if (enumerator.Count > 0)
+            {
+                CDescriptionResponseBody description = enumerator.GetDeviceDescription(enumerator.GetDeviceInfo(0).IpAddress);
+                Console.WriteLine(description == null ? "no description"
+                    : "description of " + description.DeviceHardware.DeviceFriendlyName + ": individual address 0x"
+                        + description.DeviceHardware.IndividualAddress.ToString("X4") + ", service families " + Hex(description.SupportedServiceFamilies.Families));
+            }
         }
     }
 }
