@@ -4,6 +4,7 @@ using System.Threading;
 using Cyteza.cEMI;
 using Cyteza.EibnetIp.CoreImpl;
 using Cyteza.EibnetIp.DeviceManagementImpl;
+using Cyteza.EibnetIp.RoutingImpl;
 using Cyteza.EibnetIp.Types;
 
 namespace EibnetExample
@@ -15,6 +16,8 @@ namespace EibnetExample
     {
         // L_Data.req to group 1/1/1, GroupValueWrite 1
         static readonly byte[] GroupWrite = { 0x11, 0x00, 0xBC, 0xE0, 0x00, 0x00, 0x09, 0x01, 0x01, 0x00, 0x81 };
+        // L_Data.ind from 1.1.1 to group 1/1/1, GroupValueWrite 1, as routers pass it on
+        static readonly byte[] GroupIndication = { 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x09, 0x01, 0x01, 0x00, 0x81 };
 
         static int Main(string[] args)
         {
@@ -38,8 +41,11 @@ namespace EibnetExample
                 case "search":
                     Search(args.Length > 1 ? new CDeviceEnumerator(IPAddress.Parse(args[1])) : new CDeviceEnumerator());
                     return 0;
+                case "route":
+                    Route();
+                    return 0;
             }
-            Console.Error.WriteLine("usage: EibnetExample tunnel|props <address> <port> | search [<local address>]");
+            Console.Error.WriteLine("usage: EibnetExample tunnel|props <address> <port> | search [<local address>] | route");
             return 2;
         }
 
@@ -80,6 +86,23 @@ namespace EibnetExample
             dm.WriteEibnetIpProperty(CytezaPropertyId.PID_CYTEZA_INDIVIDUAL_ADDRESS, 1, 0x1105);
             Console.WriteLine("individual address after writing 0x1105: 0x" + dm.ReadEibnetIpProperty(CytezaPropertyId.PID_CYTEZA_INDIVIDUAL_ADDRESS)._PT_UNSIGNED_INT.ToString("X4"));
             dm.Close();
+        }
+
+        /// <summary>
+        /// Enables routing, writes one group telegram, prints the indications received for three seconds and disables.
+        /// On Linux group traffic arrives only at a socket on IPAddress.Any.
+        /// </summary>
+        static void Route()
+        {
+            CRoutingConnection routing = new CRoutingConnection(Constants.EibnetMCAddr, IPAddress.Any);
+            routing.OnRoutingInd += (ep, telegram) => Console.WriteLine("indication from " + ep + ": " + Hex(telegram.Data));
+            routing.OnRoutingLostMessageInd += (ep, state, count) => Console.WriteLine("lost message from " + ep + ": state " + state + ", " + count + " lost");
+            routing.Enable();
+            Console.WriteLine("routing enabled on " + routing.RoutingMulticastAddress + ", writing " + Hex(GroupIndication));
+            routing.Write(GroupIndication);
+            Thread.Sleep(3000);
+            routing.Disable();
+            Console.WriteLine("routing disabled");
         }
 
         /// <summary>

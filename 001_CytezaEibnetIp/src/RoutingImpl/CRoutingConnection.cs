@@ -78,7 +78,15 @@ namespace Cyteza.EibnetIp.RoutingImpl
                 // not go on to handle a closed-socket error.
                 m_ReceiveThread.Abort();
                 m_ReceiveThread = null;
-                m_RoutingSocket.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    m_RoutingSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException)
+                {
+                    // Mono refuses to shut down a datagram socket that has not sent or received
+                    // anything yet; closing it is all that is needed.
+                }
                 m_RoutingSocket.Close();
                 m_RoutingSocket = null;
             }
