@@ -11,7 +11,6 @@ using Cyteza.Auxiliary;
 using Cyteza.cEMI;
 using Cyteza.EibnetIp;
 using Cyteza.EibnetIp.Types;
-using Cyteza.EibnetIp.ServiceImpl;
 using Cyteza.EibnetIp.DeviceManagementImpl;
 using Cyteza.EibnetIp.CoreImpl;
 
@@ -335,10 +334,10 @@ namespace FalconEibnetEdi
 		void OnGwDisconnect(CEibnetIpConnection Source, CEibnetIpConnection.ConnectionState ConnState)
 		{
 			_log.LogError("OnGwDisconnect: source = " + Source.ToString() + ", state = " + ConnState.ToString());
-			// Only a BrokenDown state gets one reconnect attempt. Whatever the outcome, clients
+			// Only an AutoDisconnected state gets one reconnect attempt. Whatever the outcome, clients
 			// then receive a lifetime message: Valid if the connection is up, ValidTimeout if it
 			// is not.
-			if (ConnState == CEibnetIpConnection.ConnectionState.BrokenDown)
+			if (ConnState == CEibnetIpConnection.ConnectionState.AutoDisconnected)
 			{
 				try
 				{
@@ -747,10 +746,13 @@ namespace FalconEibnetEdi
 							}
 							finally
 							{
-								// Disconnect runs even when Connect was never called, which
-								// happens on the get path, because the same finally block covers
-								// both the set and the get branch.
-								dmGateway.Disconnect();
+								// The same finally block covers both the set and the get branch;
+								// only a connection that was made is disconnected, as the get path
+								// never connects.
+								if (dmGateway.State == CEibnetIpConnection.ConnectionState.Connected)
+								{
+									dmGateway.Disconnect();
+								}
 							}
 						}
 						else
@@ -918,7 +920,7 @@ namespace FalconEibnetEdi
 				{
 					//try connect
 					case CEibnetIpConnection.ConnectionState.Discovered:
-					case CEibnetIpConnection.ConnectionState.BrokenDown:
+					case CEibnetIpConnection.ConnectionState.AutoDisconnected:
 					case CEibnetIpConnection.ConnectionState.Disconnected:
 						try
 						{
@@ -1313,11 +1315,11 @@ namespace FalconEibnetEdi
 					}
 
 					int nSize = Marshal.SizeOf(typeof(EdiDiagnosticTelegram));
-					// The caller frees this block with CoTaskMemFree. The pointer is written as 32
-					// bits, which limits this code to 32-bit processes.
+					// The caller frees this block with CoTaskMemFree. The pointer is written at the
+					// full width of the process.
 					IntPtr ptr = Marshal.AllocCoTaskMem(nSize * nMaxMessages);
 
-					Marshal.WriteInt32(ppMsgs, ptr.ToInt32());
+					Marshal.WriteIntPtr(ppMsgs, ptr);
 					plMessages = nMaxMessages;
 
 					// The newest nMaxMessages entries are copied, filling the array from its end
@@ -1325,7 +1327,7 @@ namespace FalconEibnetEdi
 					int i1 = lstDiagTelegrams.Count - 1;
 					for (int i2 = nMaxMessages - 1; i2 >= 0; i2--)
 					{
-						Marshal.StructureToPtr(lstDiagTelegrams[i1], (IntPtr)(ptr.ToInt32() + (i2 * nSize)), false);
+						Marshal.StructureToPtr(lstDiagTelegrams[i1], (IntPtr)(ptr.ToInt64() + (i2 * nSize)), false);
 						i1--;
 					}
 				}

@@ -41,11 +41,18 @@ namespace EibnetExample
                 case "search":
                     Search(args.Length > 1 ? new CDeviceEnumerator(IPAddress.Parse(args[1])) : new CDeviceEnumerator());
                     return 0;
+                case "edi":
+                    if (args.Length == 2)
+                    {
+                        EdiHost.Run(args[1]);
+                        return 0;
+                    }
+                    break;
                 case "route":
                     Route();
                     return 0;
             }
-            Console.Error.WriteLine("usage: EibnetExample tunnel|props <address> <port> | search [<local address>] | route");
+            Console.Error.WriteLine("usage: EibnetExample tunnel|props <address> <port> | search [<local address>] | route | edi \"<parameter string>\"");
             return 2;
         }
 
