@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Eiba.Interop.FalconInterfaces;
+using Eiba.Interop.FalconInternalInterfaces;
 using FalconEibnetEdi;
 
 namespace EibnetExample
@@ -47,6 +48,22 @@ namespace EibnetExample
             // PC_GetValue.req of the local individual address (2 bytes at 01 17)
             Console.WriteLine("PC_GetValue 01 17: " + edi.Write(Message(0x04, 0xAC, 0x02, 0x01, 0x17)));
             Thread.Sleep(500);
+
+            // the diagnostic history: a block of EdiDiagnosticTelegram the host reads and frees
+            IntPtr slot = Marshal.AllocHGlobal(IntPtr.Size);
+            int count;
+            edi.GetMessages(10, out count, slot);
+            IntPtr block = Marshal.ReadIntPtr(slot);
+            int size = Marshal.SizeOf(typeof(EdiDiagnosticTelegram));
+            Console.WriteLine("history of " + count + " telegram(s):");
+            for (int i = 0; i < count; i++)
+            {
+                EdiDiagnosticTelegram t = (EdiDiagnosticTelegram)Marshal.PtrToStructure(new IntPtr(block.ToInt64() + i * size), typeof(EdiDiagnosticTelegram));
+                Console.WriteLine("  " + (t.vbReceived != 0 ? "received " : "sent     ") + BitConverter.ToString(t.msg.cData, 0, t.msg.cData[0] + 1).Replace('-', ' '));
+            }
+            Marshal.FreeCoTaskMem(block);
+            Marshal.FreeHGlobal(slot);
+            Console.WriteLine("check communication: " + edi.CheckCommunication(parameters));
 
             cp.Unadvise(cookie);
             edi.Close();

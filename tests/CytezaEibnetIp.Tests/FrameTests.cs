@@ -112,6 +112,24 @@ namespace CytezaEibnetIp.Tests
         }
 
         [Fact]
+        public void Emi2ConversionKeepsTheFrameAndMapsSystemBroadcasts()
+        {
+            cEmiTelegram t = new cEmiTelegram();
+            t.InitializeFromEmi2Frame(Hex("09 11 BC 00 00 09 01 E1 00 81").Concat(new byte[26]).ToArray());
+            Assert.Equal(Hex("11 00 BC E0 00 00 09 01 01 00 81"), t.Data);
+            Assert.Equal(Hex("09 11 BC 00 00 09 01 E1 00 81"), t.GetEmi2Frame());
+
+            // L_SysBroadcast is cEMI L_Data with ctrl1 bit 4 clear
+            t.InitializeFromEmi2Frame(Hex("0A 4C B0 00 00 00 00 E2 03 D5 01"));
+            Assert.Equal(Hex("11 00 A0 E0 00 00 00 00 02 03 D5 01"), t.Data);
+            Assert.Equal(Hex("0A 15 B0 00 00 00 00 E2 03 D5 01"), new cEmiTelegram(Hex("2E 00 A0 E0 00 00 00 00 02 03 D5 01")).GetEmi2Frame());
+
+            // L_Busmon.ind: status and timestamp from the additional info
+            Assert.Equal(Hex("0D 2B 05 12 34 BC 11 01 09 01 E1 00 81 7A"),
+                new cEmiTelegram(Hex("2B 07 03 01 05 04 02 12 34 BC 11 01 09 01 E1 00 81 7A")).GetEmi2Frame());
+        }
+
+        [Fact]
         public void HpaiOrdersByAddressThenPort()
         {
             CIpv4Hpai a = new CIpv4Hpai(IPAddress.Parse("10.0.0.1"), 3671);

@@ -180,6 +180,10 @@ namespace FalconEibnetEdi.Tests
             {
                 Assert.Equal(0x80, gateway.LastTunnelingLayer);
                 Assert.Equal(Layer.NetworkMonitoring, monitor.Layer);
+                int cookie;
+                Sink sink = Sink.Advise(monitor, out cookie);
+                gateway.SendIndication(gateway.LastChannel, new byte[] { 0x2B, 0x03, 0x03, 0x01, 0x05, 0xBC, 0x11, 0x01, 0x09, 0x01, 0xE1, 0x00, 0x81, 0x7A });
+                Assert.NotNull(sink.Next(0x0D, 0x2B, 0x05, 0x00, 0x00, 0xBC, 0x11, 0x01, 0x09, 0x01, 0xE1, 0x00, 0x81, 0x7A));
 
                 COMException e = Assert.Throws<COMException>(() => link.Open(Layer.LinkLayer, Parameters()));
                 Assert.Equal(unchecked((int)0xC0042A41), e.ErrorCode);

@@ -189,7 +189,7 @@ namespace Cyteza.cEMI
                     byCtrl |= BROADCAST_TYPE;
                 }
 
-                abyEmi2 = new byte[9 + nLength + 1];
+                abyEmi2 = new byte[9 + nLength];
                 abyEmi2[0] = (byte)(nLength + 8);
                 abyEmi2[1] = byCode;
                 abyEmi2[2] = byCtrl;
