@@ -96,12 +96,12 @@ namespace FalconEibnetEdi.Tests
                 Assert.Empty(History(10));
                 edi.BufferSize = 2;
                 edi.Write(DriverTests.Message(DriverTests.Emi2GroupWrite));
+                Thread.Sleep(200);
                 edi.Write(DriverTests.Message(0x09, 0x11, 0xBC, 0x00, 0x00, 0x09, 0x01, 0xE1, 0x00, 0x80));
                 Thread.Sleep(200);
                 history = History(10);
-                Assert.Equal(2, history.Length);
                 Assert.Equal(new byte[] { 0x11, 0x2E }, history.Select(t => t.msg.cData[1]));
-                Assert.Equal(0x80, history[1].msg.cData[9]);
+                Assert.Equal(new byte[] { 0x80, 0x80 }, history.Select(t => t.msg.cData[9]));
             }
             finally
             {
