@@ -109,9 +109,9 @@ namespace Cyteza.EibnetIp.Types
     }
 
     /// <summary>
-    /// Connection request information: &lt;length&gt; &lt;connection type&gt; &lt;type specific data&gt;.
+    /// The layout CRI and CRD share: &lt;length&gt; &lt;connection type&gt; &lt;type specific data&gt;.
     /// </summary>
-    public class CCri
+    public class CConnectionTypeBlock
     {
         protected ConnType m_ConnectionType;
         protected byte[] m_abyExtra = new byte[0];
@@ -130,24 +130,23 @@ namespace Cyteza.EibnetIp.Types
             return abyData;
         }
 
+        protected void ReadFrom(byte[] abyData, int nOffset)
+        {
+            m_ConnectionType = (ConnType)abyData[nOffset + 1];
+            m_abyExtra = new byte[abyData[nOffset] - 2];
+            Array.Copy(abyData, nOffset + 2, m_abyExtra, 0, m_abyExtra.Length);
+        }
+    }
+
+    /// <summary>
+    /// Connection request information.
+    /// </summary>
+    public class CCri : CConnectionTypeBlock
+    {
         public static CCri FromProtocolRep(byte[] abyData, int nOffset)
         {
-            CCri cri;
-            switch ((ConnType)abyData[nOffset + 1])
-            {
-                case ConnType.TUNNEL_CONNECTION:
-                    cri = new CTunnelingCri();
-                    break;
-                case ConnType.DEVICE_MGMT_CONNECTION:
-                    cri = new CDeviceManagementCri();
-                    break;
-                default:
-                    cri = new CCri();
-                    cri.m_ConnectionType = (ConnType)abyData[nOffset + 1];
-                    break;
-            }
-            cri.m_abyExtra = new byte[abyData[nOffset] - 2];
-            Array.Copy(abyData, nOffset + 2, cri.m_abyExtra, 0, cri.m_abyExtra.Length);
+            CCri cri = ((ConnType)abyData[nOffset + 1] == ConnType.TUNNEL_CONNECTION) ? new CTunnelingCri() : new CCri();
+            cri.ReadFrom(abyData, nOffset);
             return cri;
         }
     }
@@ -182,33 +181,14 @@ namespace Cyteza.EibnetIp.Types
     }
 
     /// <summary>
-    /// Connection response data block: &lt;length&gt; &lt;connection type&gt; &lt;type specific data&gt;.
+    /// Connection response data block.
     /// </summary>
-    public class CCrd
+    public class CCrd : CConnectionTypeBlock
     {
-        protected ConnType m_ConnectionType;
-        protected byte[] m_abyExtra = new byte[0];
-
-        public ConnType ConnectionType
-        {
-            get { return m_ConnectionType; }
-        }
-
-        public byte[] ToProtocolRep()
-        {
-            byte[] abyData = new byte[2 + m_abyExtra.Length];
-            abyData[0] = (byte)abyData.Length;
-            abyData[1] = (byte)m_ConnectionType;
-            m_abyExtra.CopyTo(abyData, 2);
-            return abyData;
-        }
-
         public static CCrd FromProtocolRep(byte[] abyData, int nOffset)
         {
             CCrd crd = ((ConnType)abyData[nOffset + 1] == ConnType.TUNNEL_CONNECTION) ? new CTunnelingCrd() : new CCrd();
-            crd.m_ConnectionType = (ConnType)abyData[nOffset + 1];
-            crd.m_abyExtra = new byte[abyData[nOffset] - 2];
-            Array.Copy(abyData, nOffset + 2, crd.m_abyExtra, 0, crd.m_abyExtra.Length);
+            crd.ReadFrom(abyData, nOffset);
             return crd;
         }
     }
