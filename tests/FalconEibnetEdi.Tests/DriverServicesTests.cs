@@ -183,8 +183,12 @@ namespace FalconEibnetEdi.Tests
             Directory.CreateDirectory(dir);
             TextWriter stderr = Console.Error;
             StringWriter errors = new StringWriter();
+            object oldDir;
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\Eiba s.c.\\EibaLog"))
+            {
+                oldDir = key.GetValue("LogfileDir");
                 key.SetValue("LogfileDir", dir);
+            }
             Environment.SetEnvironmentVariable("EIBA_LOG_ON", "1");
             try
             {
@@ -207,6 +211,13 @@ namespace FalconEibnetEdi.Tests
                 Console.SetError(stderr);
                 Environment.SetEnvironmentVariable("EIBA_LOG_ON", null);
                 Directory.Delete(dir, true);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\Eiba s.c.\\EibaLog"))
+                {
+                    if (oldDir == null)
+                        key.DeleteValue("LogfileDir", false);
+                    else
+                        key.SetValue("LogfileDir", oldDir);
+                }
             }
         }
     }
