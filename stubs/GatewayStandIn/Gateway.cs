@@ -515,6 +515,15 @@ namespace GatewayStandIn
             Send(controlSocket, ch.ControlEp, Frame(DisconnectRequest, new byte[] { channel, 0x00 }, Hpai(ControlEndPoint)));
         }
 
+        /// <summary>Sends the bytes as they are from the control endpoint to the channel's client.</summary>
+        public void SendToControlEndpoint(byte channel, byte[] frame)
+        {
+            Channel ch;
+            lock (sync)
+                if (!channels.TryGetValue(channel, out ch)) throw new ArgumentException("no open channel " + channel);
+            Send(controlSocket, ch.ControlEp, frame);
+        }
+
         public void ForgetChannel(byte channel)
         {
             lock (sync) channels.Remove(channel);

@@ -76,6 +76,13 @@ namespace CytezaEibnetIp.Tests
             Assert.Equal(new byte[] { 0xF1 }, gateway.WaitForCemi(2000));
 
             con.Disconnect();
+
+            // built with the local address alone, the endpoint set afterwards
+            CDeviceManagementConnection late = new CDeviceManagementConnection(IPAddress.Loopback);
+            late.ConfigEP = TunnelingTests.Endpoint(gateway);
+            late.Connect();
+            Assert.Equal(FrameTests.Hex("FF FF FF 00"), late.ReadPropertyData(58, 1, 1));
+            late.Disconnect();
         }
 
         [Fact]
@@ -86,6 +93,10 @@ namespace CytezaEibnetIp.Tests
 
             dm.Open();
             Assert.Throws<InvalidEnumArgumentException>(() => dm.ReadEibnetIpProperty((CytezaPropertyId)99));
+
+            // the count of additional addresses is answered, the address after it is not
+            dm.Connection.OnReceiveRawData += (source, ep, data) => { if (data[3] == 0x10) gateway.AnswerPropertyRequests = false; };
+            Assert.Null(dm.GetAdditionalIndividualAddresses());
 
             gateway.AnswerPropertyRequests = false;
             Assert.Null(dm.Connection.ReadProperty(57, 1, 1));

@@ -69,6 +69,10 @@ namespace CytezaEibnetIp.Tests
             CIpv4Hpai byMac = enumerator.GetEndPoint(first.Mac);
             Assert.Equal(first.ControlEndPoint.Address, byMac.IpAddress);
             Assert.Equal(first.ControlEndPoint.Port, byMac.PortNumber);
+
+            // a device that does not answer is not found, though others answer
+            Assert.Null(enumerator.GetEndPoint(IPAddress.Parse("127.0.0.9")));
+            Assert.Null(enumerator.GetEndPoint(FrameTests.Hex("00246D0000FF")));
         }
 
         [Fact]

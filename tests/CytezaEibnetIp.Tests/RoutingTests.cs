@@ -17,7 +17,14 @@ namespace CytezaEibnetIp.Tests
     {
         static readonly IPAddress OtherGroup = IPAddress.Parse("224.0.23.13");
 
-        readonly CRoutingConnection receiver = new CRoutingConnection(Constants.EibnetMCAddr, IPAddress.Any);
+        /// <summary>Tells whether the receive thread would keep the process alive.</summary>
+        class Probe : CRoutingConnection
+        {
+            public Probe() : base(Constants.EibnetMCAddr, IPAddress.Any) { }
+            public bool ReceivesInBackground { get { return m_ReceiveThread.IsBackground; } }
+        }
+
+        readonly Probe receiver = new Probe();
         readonly BlockingCollection<Tuple<IPEndPoint, byte[]>> indications = new BlockingCollection<Tuple<IPEndPoint, byte[]>>();
         readonly Socket peer = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
@@ -47,6 +54,7 @@ namespace CytezaEibnetIp.Tests
         public void EnabledConnectionsExchangeTelegrams()
         {
             receiver.Enable();
+            Assert.True(receiver.ReceivesInBackground);
             CRoutingConnection sender = new CRoutingConnection(Constants.EibnetMCAddr, CEibnetIpConnection.GetDefaultLocalIpAddress());
             sender.Enable();
             try

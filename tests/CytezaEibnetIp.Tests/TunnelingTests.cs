@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Cyteza.cEMI;
 using Cyteza.EibnetIp.CoreImpl;
 using Cyteza.EibnetIp.Types;
@@ -100,10 +101,13 @@ namespace CytezaEibnetIp.Tests
         {
             BlockingCollection<CEibnetIpConnection.ConnectionState> disconnects = new BlockingCollection<CEibnetIpConnection.ConnectionState>();
             con.OnDisconnect += (source, state) => disconnects.Add(state);
+            // the first heartbeat is suppressed, before any response has come
+            int heartbeats = 0;
+            con.OnPreTransmitHeartbeatRawData += (CEibnetIpConnection source, ref byte[] data) => { if (heartbeats++ == 0) data = null; };
             con.HeartbeatTime = 1;
             con.Connect();
 
-            Thread.Sleep(2500);
+            Thread.Sleep(3500);
             Assert.True(gateway.ConnectionStateRequestCount >= 1);
             Assert.Equal(CEibnetIpConnection.ConnectionState.Connected, con.State);
 
@@ -121,12 +125,37 @@ namespace CytezaEibnetIp.Tests
             con.OnDisconnect += (source, state) => disconnects.Add(state);
             con.Connect();
 
+            // a truncated frame from the gateway is dropped, and the control endpoint goes on working
+            gateway.SendToControlEndpoint(con.CommunicationChannelId, FrameTests.Hex("06 10 02 08 00 08 01"));
+            Thread.Sleep(200);
             gateway.SendDisconnectRequest(con.CommunicationChannelId);
 
             CEibnetIpConnection.ConnectionState result;
             Assert.True(disconnects.TryTake(out result, 5000));
             Assert.Equal(CEibnetIpConnection.ConnectionState.ServerDisconnected, result);
             Assert.Equal(0, con.CommunicationChannelId);
+        }
+
+        [Fact]
+        public void FailingHandlersLeaveReadAndWriteUsable()
+        {
+            con.Connect();
+
+            // the ack of a received telegram fails: Read is not blocked
+            CEibnetIpConnection.PreTransmitRawDataHandler failAck = (CEibnetIpConnection source, ref byte[] data) => { throw new InvalidOperationException(); };
+            con.OnPreTransmitRawData += failAck;
+            gateway.SendIndication(con.CommunicationChannelId, GroupIndication);
+            Thread.Sleep(500);
+            Assert.True(Task.Run(() => con.Read()).Wait(2000));
+            con.OnPreTransmitRawData -= failAck;
+
+            // a write fails: the next write, from another thread, still goes out
+            CEibnetIpConnection.PreTransmitTunnelingRequestHandler failWrite = (CEibnetIpConnection source, ref CTunnelingRequest request) => { throw new InvalidOperationException(); };
+            con.OnPreTransmitTunnelingRequest += failWrite;
+            Assert.Throws<ApplicationException>(() => con.Write(GroupWrite));
+            con.OnPreTransmitTunnelingRequest -= failWrite;
+            Assert.True(Task.Run(() => con.Write(GroupWrite)).Wait(3000));
+            Assert.Equal(GroupWrite, gateway.WaitForCemi(2000));
         }
 
         [Fact]

@@ -330,7 +330,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         protected Mutex m_AddressListAccess = new Mutex();      // for synchronized access to address list 
         protected ArrayList m_AddressList = new ArrayList();
         protected ArrayList m_ThreadList = new ArrayList();
-        protected ArrayList m_SocketList = new ArrayList();
+        protected ArrayList m_SocketList = ArrayList.Synchronized(new ArrayList());
         protected SvcFamily m_eRequiredServiceFamily;
         protected ArrayList m_DeviceList;
         protected int m_nSearchTimeout;
@@ -371,7 +371,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 
         private void Initialize()
         {
-            m_DeviceList = new ArrayList();
+            m_DeviceList = ArrayList.Synchronized(new ArrayList());
             // Seconds to wait for responses when searching for all devices.
             m_nSearchTimeout = 2;
             m_LocalInterfaceAddress = CEibnetIpConnection.GetDefaultLocalIpAddress();
@@ -389,12 +389,12 @@ namespace Cyteza.EibnetIp.CoreImpl
         public CIpv4Hpai GetEndPoint(IPAddress ipaddr)
         {
             // GetDeviceInfo(0) is used below because a match clears the list and leaves only that
-            // device; if none matched, index 0 is whatever answered first.
+            // device; if none matched, index 0 is whatever answered first, and null is returned.
             m_SpecificDevice = ipaddr;
             m_SpecificMacAddress = null;
             CIpv4Hpai RemoteEndpoint = null;
             int nCnt = EnumerateDevices();
-            if (nCnt > 0)
+            if (nCnt > 0 && GetDeviceInfo(0).IpAddress.Equals(ipaddr))
             {
                 RemoteEndpoint = GetDeviceInfo(0).RemoteConfigEP;
             }
@@ -408,7 +408,7 @@ namespace Cyteza.EibnetIp.CoreImpl
             m_SpecificMacAddress = MacAddress;
             CIpv4Hpai RemoteEndpoint = null;
             int nCnt = EnumerateDevices();
-            if (nCnt > 0)
+            if (nCnt > 0 && GetDeviceInfo(0).DeviceInformation.MacAddress.CompareTo(MacAddress))
             {
                 RemoteEndpoint = GetDeviceInfo(0).RemoteConfigEP;
             }
@@ -838,6 +838,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 			{
 				nBytes = 0;
 			}
+			udpClient.Close();
 			// Description Response
 			if ((nBytes > 0) && (ep.Address.Equals(((IPEndPoint)RecvEP).Address) && ep.Port == ((IPEndPoint)RecvEP).Port))
 			{
@@ -896,8 +897,8 @@ namespace Cyteza.EibnetIp.CoreImpl
 
         public IEnumerator GetEnumerator()
         {
-            // Returns itself without resetting, so a second foreach continues from the old
-            // position until Reset is called; concurrent enumerations share the position.
+            // Returns itself from the start; concurrent enumerations share the position.
+            Reset();
             return this;
         }
 

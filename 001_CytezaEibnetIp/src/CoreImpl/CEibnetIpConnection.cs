@@ -263,7 +263,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         /// <summary>
         ///  The local interface address.
         /// </summary>
-        protected IPAddress m_LocalInterfaceAddress = new IPAddress(0);
+        protected IPAddress m_LocalInterfaceAddress = null;
 
         /// <summary>
         ///  Indicates that at least connect has been called and the last tunneling connection is alive.
@@ -497,8 +497,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         /// <returns>the default local IP address</returns>
         public IPAddress GetLocalIpAddress ()
         {
-            // The field is initialised to IPAddress(0) rather than null, so the default-address
-            // lookup runs only after null has been assigned to it.
+            // The field starts as null, so the default address is looked up until one is set.
             if (LocalInterfaceAddress != null)
                 return LocalInterfaceAddress;
             else
@@ -894,8 +893,9 @@ namespace Cyteza.EibnetIp.CoreImpl
                     {
                         Log.ErrorLog ("(Disconnect) Socket exception trying to transmit disconnect request: " + e);
                         // Here the flag only records a send failure, which skips the wait for a
-                        // response.
+                        // response; the local teardown below still runs.
                         datatransmitted = true;
+                        m_bConnected = false;
                     }
                 
                     if (!datatransmitted)
@@ -1149,9 +1149,8 @@ namespace Cyteza.EibnetIp.CoreImpl
 	                                    }
 
                                         // A response counts as a good heartbeat only when both the
-                                        // channel id and the NO_ERROR status match; a response for
-                                        // another channel with a non-error status is logged and
-                                        // otherwise ignored.
+                                        // channel id and the NO_ERROR status match; any other error
+                                        // status is logged and handed to the waiting heartbeat check.
                                         if ((ConnStateBody.ChannelId == m_byCommunicationChannelId) && (ConnStateBody.Status == Convert.ToByte (CConnectionStateResponse.StatusCode.NO_ERROR)))
                                         {
                                             Log.InfoLog ("(ConfigReceiveThread) Received heartbeat response on channel " + ConnStateBody.ChannelId + ", no error");
@@ -1179,6 +1178,8 @@ namespace Cyteza.EibnetIp.CoreImpl
                                             else if (ConnStateBody.Status != Convert.ToByte (CConnectionStateResponse.StatusCode.NO_ERROR))
                                             {
                                                 Log.ErrorLog ("(ConfigReceiveThread) Connectionstate not OK: " + ConnStateBody.Status);
+                                                // HeartbeatCheck judges this status itself.
+                                                m_HeartbeatResponseEvent.Set();
                                             }
                                         }
 										break;
@@ -1253,9 +1254,10 @@ namespace Cyteza.EibnetIp.CoreImpl
 				}
 				catch (System.Exception e)
 				{
-					// Any unexpected exception is rethrown and ends the config receive thread;
-					// from then on no connect, heartbeat or disconnect responses are processed.
-					throw new System.ApplicationException("Unexpected exception", e);
+					// A datagram that cannot be handled is logged and dropped; the loop goes on
+					// processing connect, heartbeat and disconnect responses.
+					Log.ErrorLog ("(ConfigReceiveThread) Unexpected exception: " + e);
+					continue;
 				}
 			}
 		}
@@ -1390,11 +1392,13 @@ namespace Cyteza.EibnetIp.CoreImpl
                                             }
                                             catch (System.Threading.ThreadAbortException)
                                             {
+                                                m_ReceivedDataMutex.ReleaseMutex();
                                                 return;
                                             }
                                             catch (System.Exception e)
                                             {
                                                 Log.ErrorLog ("(DataReceiveThread) Unexpected exception: " + e);
+                                                m_ReceivedDataMutex.ReleaseMutex();
                                                 throw new System.ApplicationException("Unexpected exception", e);
                                             }
                                         }
@@ -1413,10 +1417,8 @@ namespace Cyteza.EibnetIp.CoreImpl
                                             }
                                         }
 
-                                        // This release must run on every path through the case. An
-                                        // exception thrown while sending the acknowledgement
-                                        // leaves the case before reaching it, with the mutex still
-                                        // held.
+                                        // This release must run on every path through the case, so
+                                        // the acknowledgement's error paths release it too.
                                         m_ReceivedDataMutex.ReleaseMutex();
                                         break;
 
@@ -1490,6 +1492,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 											}
 											catch (System.Exception e)
 											{
+												m_ReceivedDataMutex.ReleaseMutex();
 												throw new System.ApplicationException("Unexpected exception", e);
 											}
 										}
@@ -1699,15 +1702,16 @@ namespace Cyteza.EibnetIp.CoreImpl
 							break;                             
 					
 					} //switch
-				
-					// This release runs only on the normal path. Any exception thrown inside the
-					// switch goes to the catch below without releasing the mutex.
-					m_SendDataMutex.ReleaseMutex();
 				}
 				catch (System.Exception e)
 				{
                     Log.ErrorLog ("(Write) Unexpected exception: " + e);
 					throw new System.ApplicationException("Error writing on EIBnet/IP data channel", e);
+				}
+				finally
+				{
+					// Released on every path, also when the switch throws.
+					m_SendDataMutex.ReleaseMutex();
 				}
 			}
 			else
@@ -1769,7 +1773,9 @@ namespace Cyteza.EibnetIp.CoreImpl
                         }
                         else
                         {
-                            // suppress transmit, fake reception
+                            // suppress transmit, fake reception; with no response yet it reads as no error
+                            if (m_LastConnectionStateResponseBody == null)
+                                m_LastConnectionStateResponseBody = new CConnectionStateResponseBody();
                             m_HeartbeatResponseEvent.Set();
                         }
 					}

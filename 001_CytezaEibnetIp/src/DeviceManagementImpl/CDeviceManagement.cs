@@ -95,10 +95,12 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                     aIA = new IndivAddr[_IACount];
                     for (int i = 0; i < _IACount; i++)
                     {
-                        // One request is sent per address. A timeout returns null, and the Length
-                        // access that follows then throws.
+                        // One request is sent per address. A timeout gives a null result, as a
+                        // timed-out count read does.
                         byte[] _ElemData = Connection.ReadProperty(Convert.ToUInt16(IOT),
                             Convert.ToByte(PropId), 1, i + 1);
+                        if (_ElemData == null)
+                            return null;
                         Cyteza.cEMI.cEmiTelegram elemTel = new Cyteza.cEMI.cEmiTelegram(_ElemData.Length);
                         elemTel.Data = _ElemData;
                         aIA[i] = new IndivAddr();
@@ -110,8 +112,8 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                     pd.Data = _PropData;
                 }
             }
-            // Null if the property is not listed or the count read timed out. Empty if the device
-            // reports 0.
+            // Null if the property is not listed or the count or an address read timed out. Empty
+            // if the device reports 0.
             return aIA;
         }
 

@@ -93,10 +93,9 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
         //##ModelId=3A83331A0258
         public CDeviceManagementConnection(IPAddress LocalInterfaceAddressParam)
         {
-            // Initialize is not called here, so no CRI is created and no reply handler is
-            // attached. Property reads and writes on a connection built this way wait out the full
-            // timeout and get nothing back.
+            // The remote endpoint is the one the base class starts with, until ConfigEP is set.
             LocalInterfaceAddress = LocalInterfaceAddressParam;
+            Initialize();
         }
         #endregion Constructors
 

@@ -170,8 +170,7 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
 		// provide information about the design-time container.
 		public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
 		{
-			// uint sources are declared as convertible, but ConvertFrom leaves them to the base
-			// converter.
+			// uint sources are declared as convertible; ConvertFrom returns them as they are.
 			if (sourceType == typeof(uint) )
 			{
 				return true;
@@ -182,6 +181,10 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
 		// Overrides the ConvertFrom method of TypeConverter.
 		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value) 
 		{
+			if (value is uint)
+			{
+				return value;
+			}
 			return base.ConvertFrom(context, culture, value);
 		}
 

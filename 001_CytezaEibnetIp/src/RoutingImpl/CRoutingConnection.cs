@@ -58,6 +58,8 @@ namespace Cyteza.EibnetIp.RoutingImpl
                 // A TTL of 4 lets routing datagrams cross up to 4 router hops.
                 m_RoutingSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
                 m_ReceiveThread = new Thread(new ThreadStart(this.ReceiveThread));
+                // A background thread does not keep the process alive when Disable is never called.
+                m_ReceiveThread.IsBackground = true;
                 m_ReceiveThread.Start();
                 // The open flag is set only after the thread starts, so a failed socket setup
                 // leaves the connection disabled.
