@@ -724,9 +724,12 @@ namespace FalconEibnetEdi
 									dmGateway.Connect();
 									// The address is big-endian across bytes 5 and 6, for example
 									// 0x11 and 0x05 give 0x1105. The cache is updated only after
-									// WriteProperty returns without throwing, so a failed write
-									// keeps the old value.
-									dmGateway.WriteProperty(0x35, 1, 1, (UInt16)(bMsgData[5]<<8 | bMsgData[6]));
+									// WriteProperty is confirmed, so a failed write keeps the old
+									// value and is reported.
+									if (dmGateway.WriteProperty(0x35, 1, 1, (UInt16)(bMsgData[5]<<8 | bMsgData[6])) == null)
+									{
+										return DeviceWriteError.GeneralError;
+									}
 									lLocalIndividualAddress = (bMsgData[5]<<8 | bMsgData[6]);
 								}
 								else
@@ -743,6 +746,7 @@ namespace FalconEibnetEdi
 							catch(Exception ex)
 							{
 								_log.LogError(ex);
+								return DeviceWriteError.GeneralError;
 							}
 							finally
 							{
@@ -890,9 +894,8 @@ namespace FalconEibnetEdi
 		/// </summary>
 		public void RequestAsyncLifeTimeInfo()
 		{
-			// This throws a NullReferenceException when no connection is open, because conGateway
-			// is read without a null check.
-			SendLifeTimeInfo(conGateway.State == CEibnetIpConnection.ConnectionState.Connected);
+			// With no connection open the clients are told that it is not connected.
+			SendLifeTimeInfo(State == ConnectionState.Connected);
 		}
 
 

@@ -40,7 +40,7 @@ namespace FalconEibnetEdi
         /// process. Access is guarded by locking this list.
         /// </summary>
         private static System.Collections.SortedList lstOpenConnectors = new System.Collections.SortedList();
-        private static uint refs = 0;
+        private static int refs = 0;
 
         private EibnetConnector Connector; //the connection we currently use 
         
@@ -53,9 +53,9 @@ namespace FalconEibnetEdi
         {
 
 
-            // This counts live instances across all threads with no synchronisation, and it is
-            // independent of the per-endpoint connector counts.
-            refs++;
+            // This counts live instances across all threads, and it is independent of the
+            // per-endpoint connector counts.
+            System.Threading.Interlocked.Increment(ref refs);
         }
 
         /// <summary>
@@ -66,8 +66,7 @@ namespace FalconEibnetEdi
             // A finalizer runs on the finalizer thread. It never releases the connector reference,
             // so an instance that was opened but never closed leaves its endpoint entry in the
             // list.
-            refs--;
-            if (refs == 0)
+            if (System.Threading.Interlocked.Decrement(ref refs) == 0)
             {               
                 System.Diagnostics.Trace.WriteLine("All Eibnet Refs removed");
             }
@@ -121,24 +120,24 @@ namespace FalconEibnetEdi
         /// <returns> reason if not successful open operation</returns>
         public DeviceOpenError Open(Layer eLayer, Object Parameters)
         {
+            EibnetConnector con = null;
             try
             {
                 // An InvalidCastException from a non-string parameter is handled like any other
                 // failure: it is logged and rethrown.
-                Connector = EibnetEdi.GetConnectorForParameters((string)Parameters);
+                Connector = con = EibnetEdi.GetConnectorForParameters((string)Parameters);
                 return (Connector.Open(eLayer, Parameters));
             }
             catch (System.Exception ex)
             {
 
                 // After a failed lookup, Connector still holds its previous value, which may be
-                // null. A non-null Connector is released here, so a second failure can decrement a
-                // connector that this call never obtained.
+                // null. Only a reference that this call obtained is released here.
                 lock (this)
                 {
                     // The field is cleared only when this release dropped the last reference.
                     // Otherwise it keeps pointing at a connector that other clients still share.
-                    if ((Connector != null) && (EibnetEdi.ReleaseConnectorFromList(Connector)))
+                    if ((con != null) && (EibnetEdi.ReleaseConnectorFromList(con)))
                     {
                         Connector = null;
                     }
@@ -156,9 +155,10 @@ namespace FalconEibnetEdi
         /// </summary>
         public DeviceOpenError OpenRaw(Layer eLayer, Object Parameters)
         {
+            EibnetConnector con = null;
             try
             {
-                Connector =EibnetEdi.GetConnectorForParameters((string)Parameters);
+                Connector = con = EibnetEdi.GetConnectorForParameters((string)Parameters);
                 return(Connector.OpenRaw(eLayer, Parameters));
             }
             catch (System.Exception ex)
@@ -166,7 +166,7 @@ namespace FalconEibnetEdi
 
                 lock (this)
                 {
-                    if ((Connector != null) && (EibnetEdi.ReleaseConnectorFromList(Connector)))
+                    if ((con != null) && (EibnetEdi.ReleaseConnectorFromList(con)))
                     {
                         Connector = null;
                     }
@@ -203,9 +203,10 @@ namespace FalconEibnetEdi
         /// <param name="eError"></param>
         public void OpenDriver(object Parameters, ref DeviceOpenError eError)
         {
+            EibnetConnector con = null;
             try
             {
-                Connector = EibnetEdi.GetConnectorForParameters((string)Parameters);
+                Connector = con = EibnetEdi.GetConnectorForParameters((string)Parameters);
                 Connector.OpenDriver(Parameters, ref eError);
             }
             catch (System.Exception ex)
@@ -214,7 +215,7 @@ namespace FalconEibnetEdi
                 lock (this)
                 {
                     
-                    if ((Connector != null) && (EibnetEdi.ReleaseConnectorFromList(Connector)))
+                    if ((con != null) && (EibnetEdi.ReleaseConnectorFromList(con)))
                     {
                         Connector = null;
                     }

@@ -59,16 +59,17 @@ namespace FalconEibnetEdi
 		{
 			get
 			{
-				// A failed creation leaves _log null, so every later access retries creation and
-				// LoggingEnabled stays false until one succeeds.
+				// A failed creation or initialisation leaves _log null, so every later access retries
+				// creation and LoggingEnabled stays false until one succeeds.
 				if( _log == null )
 				{
 					lock (this)
 					{
 						try
 						{
-							_log = new EibaLogClass();
-							_log.Initialize(0, "FalconEibnetEdi");
+							ILog log = new EibaLogClass();
+							log.Initialize(0, "FalconEibnetEdi");
+							_log = log;
 						}
 						catch (Exception)
 						{

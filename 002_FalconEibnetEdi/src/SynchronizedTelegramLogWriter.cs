@@ -38,10 +38,10 @@ namespace FalconEibnetEdi
 
 				theIUnknown = Marshal.GetIUnknownForObject(theThis);
 
-				// Eight hex digits of the COM identity pointer give one file per connector object,
-				// e.g. Telegrams_0012ab40.hlg.
+				// Eight hex digits of the COM identity pointer (its low 32 bits on a 64-bit runtime)
+				// give one file per connector object, e.g. Telegrams_0012ab40.hlg.
 				_filename += String.Format("Telegrams_{0}.hlg",
-					theIUnknown.ToInt32().ToString("x8"));
+					unchecked((uint)theIUnknown.ToInt64()).ToString("x8"));
 
 				// create a systemwide unique name for the mutex
 				// by replacing the backslash with a slash
@@ -88,6 +88,11 @@ namespace FalconEibnetEdi
 						_mutex.ReleaseMutex();
 					}
 				}
+			}
+			catch (AbandonedMutexException)
+			{
+				// the wait took over the mutex that an ended writer left behind: hand it on
+				_mutex.ReleaseMutex();
 			}
 			catch (Exception )
 			{

@@ -48,6 +48,14 @@ namespace FalconEibnetEdi.Tests
                 // answered by the driver itself
                 Assert.Equal(DeviceWriteError.NoError, edi.Write(DriverTests.Message(0x04, 0xAC, 0x02, 0x00, 0x4E)));
                 Assert.NotNull(sink.Next(0x06, 0xAB, 0x02, 0x00, 0x4E, 0x09, 0x1A));
+
+                // a set that the gateway refuses or does not confirm is reported and changes nothing
+                driver.gateway.RefuseConnects = true;
+                Assert.Equal(DeviceWriteError.GeneralError, edi.Write(DriverTests.Message(0x06, 0xA6, 0x02, 0x01, 0x17, 0x56, 0x78)));
+                driver.gateway.RefuseConnects = false;
+                driver.gateway.AnswerPropertyRequests = false;
+                Assert.Equal(DeviceWriteError.GeneralError, edi.Write(DriverTests.Message(0x06, 0xA6, 0x02, 0x01, 0x17, 0x56, 0x78)));
+                Assert.Equal(0x1234, edi.LocalIndividualAddress);
             }
             finally
             {
