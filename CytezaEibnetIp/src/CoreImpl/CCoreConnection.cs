@@ -108,13 +108,11 @@ namespace Cyteza.EibnetIp.CoreImpl
             {
                 // The cast holds because Initialize always assigns a CTunnelingCri; replacing
                 // m_cri with another type would throw here.
-                CTunnelingCri castCri = (CTunnelingCri)m_cri;
-                return castCri.TunnelingLayer;
+                return ((CTunnelingCri)m_cri).TunnelingLayer;
             }
             set
             {
-                CTunnelingCri castCri = (CTunnelingCri)m_cri;
-                castCri.TunnelingLayer = value;
+                ((CTunnelingCri)m_cri).TunnelingLayer = value;
             }
         }
     }
@@ -551,7 +549,7 @@ namespace Cyteza.EibnetIp.CoreImpl
             // responses to m_DeviceList until it breaks or is aborted.
             Socket udpClient = null;			// Socket for sending UDP-Broadcasts
             string strAddr = "0.0.0.0";			// string for read access
-            IPAddress requestedAdapterAddress = new IPAddress(0);
+            IPAddress requestedAdapterAddress = IPAddress.Any;
 
             // get next IPAdress from AddressList
             m_AddressListAccess.WaitOne();
@@ -578,13 +576,13 @@ namespace Cyteza.EibnetIp.CoreImpl
 
                 // A loopback entry keeps the default local address; any other entry is used as the
                 // interface.
-                if (!requestedAdapterAddress.Equals(IPAddress.Parse("127.0.0.1")))
+                if (!requestedAdapterAddress.Equals(IPAddress.Loopback))
                 {
                     LocalInterfaceAddress = requestedAdapterAddress;
                 }
                 // Loopback or an unset address means no search is sent on this thread.
-                if (!LocalInterfaceAddress.Equals(IPAddress.Parse("127.0.0.1")) &&
-                    !LocalInterfaceAddress.Equals(IPAddress.Parse("0.0.0.0")))
+                if (!LocalInterfaceAddress.Equals(IPAddress.Loopback) &&
+                    !LocalInterfaceAddress.Equals(IPAddress.Any))
                 {
                     udpClient = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
                     // Binds to the multicast port on this interface so multicast responses arrive
@@ -593,24 +591,10 @@ namespace Cyteza.EibnetIp.CoreImpl
                     m_SocketList.Add(udpClient);
 
                     MulticastOption MCopt = new MulticastOption(Constants.EibnetMCAddr, LocalInterfaceAddress);
-                    try
-                    {
-                        udpClient.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, MCopt);
-                    }
-                    catch (Exception )
-                    {
-                        throw ;
-                    }
+                    udpClient.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, MCopt);
 
-                    try
-                    {
-                        // A TTL of 4 lets the search request cross a few routers.
-                        udpClient.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
-                    }
-                    catch (Exception )
-                    {
-                        throw ;
-                    }
+                    // A TTL of 4 lets the search request cross a few routers.
+                    udpClient.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
 
                     // Non-blocking, so the loop polls and an empty socket raises a SocketException
                     // instead of hanging.
@@ -671,9 +655,8 @@ namespace Cyteza.EibnetIp.CoreImpl
                             // datagram can still lie past nBytes.
                             ipMsg = new CEibnetIpMsg(abyRData);
 
-                            // 0x0202 is the search response service type; other message types are
-                            // dropped.
-                            if ((int)ipMsg.Body.ServiceType == 0x0202)	// search response
+                            // Other message types than the search response are dropped.
+                            if (ipMsg.Body.ServiceType == SvcType.s_SearchResponse)
                             {
                                 SearchResponse = new CSearchResponse(ipMsg);
 
@@ -692,7 +675,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                                 {
                                     // An address of 0 never matches, so it works as "no specific
                                     // device".
-                                    if ((!m_SpecificDevice.Equals(new IPAddress(0))) &&
+                                    if ((!m_SpecificDevice.Equals(IPAddress.Any)) &&
                                         (m_SpecificDevice.Equals(SearchResponse.Body.ControlEndpoint.IpAddress)))
                                     {
                                         // The list is cleared so the target ends up at index 0 for
@@ -772,7 +755,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                     // The request uses the enumerator's local interface together with the port
                     // taken from the search response.
                     return GetDeviceDescription(m_LocalInterfaceAddress, DeviceAddress, 
-                        Convert.ToInt32(sresp.Body.ControlEndpoint.PortNumber));
+                        sresp.Body.ControlEndpoint.PortNumber);
                 }
             }
             return (null);
@@ -792,7 +775,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                 if (DevMac.CompareTo(sresp.Body.DeviceHardware.MacAddress.Address))
                 {
                     return GetDeviceDescription(m_LocalInterfaceAddress, sresp.Body.ControlEndpoint.IpAddress, 
-                        Convert.ToInt32(sresp.Body.ControlEndpoint.PortNumber));
+                        sresp.Body.ControlEndpoint.PortNumber);
                 }
             }
             return (null);
@@ -800,10 +783,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 
         public static CDescriptionResponseBody GetDeviceDescription(IPAddress LocalInterfaceAddress, IPAddress DeviceAddress, int nPortNumber)
         {
-            CIpv4Hpai RemoteConfigEP; 
-
-            RemoteConfigEP = new CIpv4Hpai(DeviceAddress, nPortNumber);
-            return GetDeviceDescription(LocalInterfaceAddress, RemoteConfigEP);
+            return GetDeviceDescription(LocalInterfaceAddress, new CIpv4Hpai(DeviceAddress, nPortNumber));
         }
 
         public static CDescriptionResponseBody GetDeviceDescription(IPAddress LocalInterfaceAddress, CIpv4Hpai ConfigEndpoint)
@@ -866,9 +846,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         {
             if ((Index > Count - 1) || (Index < 0))
                 throw new IndexOutOfRangeException("Index=" + Index + ", Range=0.." + (Count - 1));
-            CSearchResponse resp = (CSearchResponse)m_DeviceList[Index];
-            DeviceInfo Info = new DeviceInfo(resp);
-            return (Info);
+            return new DeviceInfo((CSearchResponse)m_DeviceList[Index]);
         }
 
         #region properties

@@ -523,7 +523,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                 IPAddress[] addr = IPHost.AddressList;
                 for (int i = 0; i < addr.Length; ++i)
                 {
-                    if (!addr[i].Equals(IPAddress.Parse("0.0.0.0")) && !addr[i].Equals(IPAddress.Parse("127.0.0.1")))
+                    if (!addr[i].Equals(IPAddress.Any) && !addr[i].Equals(IPAddress.Loopback))
                         return addr[i];
                 }
             }
@@ -543,8 +543,8 @@ namespace Cyteza.EibnetIp.CoreImpl
                 while (found == true)
                 {
                     IPAddress iaAddress = IPAddress.Parse(address);
-                    if (!iaAddress.Equals(IPAddress.Parse("0.0.0.0")) && !iaAddress.Equals(IPAddress.Parse("127.0.0.1")))
-                        return IPAddress.Parse(address);
+                    if (!iaAddress.Equals(IPAddress.Any) && !iaAddress.Equals(IPAddress.Loopback))
+                        return iaAddress;
 
                     FindNext(out address, out friendlyname, out found);
                 }
@@ -552,7 +552,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 
 
             // When no other address is found, the fallback is the loopback address 127.0.0.1.
-            return IPAddress.Parse("127.0.0.1");
+            return IPAddress.Loopback;
         }
 
         #region Nativ-Methods
@@ -695,10 +695,10 @@ namespace Cyteza.EibnetIp.CoreImpl
 					m_localConfigEP = new CIpv4Hpai(((IPEndPoint)m_localConfigSocket.LocalEndPoint).Address, ((IPEndPoint)m_localConfigSocket.LocalEndPoint).Port);
 					m_localDataEP = new CIpv4Hpai(((IPEndPoint)m_localDataSocket.LocalEndPoint).Address, ((IPEndPoint)m_localDataSocket.LocalEndPoint).Port);
 
-                    if (m_localConfigEP.IpAddress.Equals(IPAddress.Parse ("0.0.0.0")))
+                    if (m_localConfigEP.IpAddress.Equals(IPAddress.Any))
                         m_localConfigEP.IpAddress = GetDefaultLocalIpAddress();
                     
-                    if (m_localDataEP.IpAddress.Equals(IPAddress.Parse ("0.0.0.0")))
+                    if (m_localDataEP.IpAddress.Equals(IPAddress.Any))
                         m_localDataEP.IpAddress = GetDefaultLocalIpAddress();
 
                     CConnectRequest CreqMsg = new CConnectRequest();
@@ -869,7 +869,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                     // send disconnect indication
                     dReqMsg = new CDisconnectRequest();
                     dReqMsg.Body.ChannelId = m_byCommunicationChannelId;
-                    dReqMsg.Body.ControlEndpoint = (CHpai)m_localConfigEP;
+                    dReqMsg.Body.ControlEndpoint = m_localConfigEP;
 				
                     try
                     {
@@ -1029,10 +1029,10 @@ namespace Cyteza.EibnetIp.CoreImpl
 					{
 						// The raw-data handler receives a fresh copy trimmed to the received
 						// length, so it never sees the reused 1024-byte receive buffer.
-						byte[] abytdemp = new byte[nReceived];
+						byte[] abyRawData = new byte[nReceived];
 						for (int i=0; i<nReceived; ++i)
-							abytdemp[i] = abyData[i];
-						OnReceiveConfigRawData(this, (IPEndPoint)from, abytdemp);
+							abyRawData[i] = abyData[i];
+						OnReceiveConfigRawData(this, (IPEndPoint)from, abyRawData);
 					}
 
 					// received data from another host? ignore it
@@ -1053,9 +1053,9 @@ namespace Cyteza.EibnetIp.CoreImpl
 								try
 								{
 									CEibnetIpMsg cMsgProt = new CEibnetIpMsg (abyBuffer);
-									byte[] test = cMsgProt.ToProtocolRep();
+									byte[] abyTelegram = cMsgProt.ToProtocolRep();
 
-                                    Log.InfoLog ("(ConfigReceiveThread) Received telegram: " + CBufferConvert.ToString(test));
+                                    Log.InfoLog ("(ConfigReceiveThread) Received telegram: " + CBufferConvert.ToString(abyTelegram));
 								}
 								catch (System.Exception e)
 								{
@@ -1067,7 +1067,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 							CEibnetIpMsg cMsg = new CEibnetIpMsg (abyBuffer);
 
 							// check msg version
-							if (cMsg.Header.MsgHeaderVersion != 0x0610)
+							if (cMsg.Header.MsgHeaderVersion != EibnetIpMsgHeaderVersion.Header_1_0)
 							{
 								continue;
 							}
@@ -1280,10 +1280,10 @@ namespace Cyteza.EibnetIp.CoreImpl
 					// call receive handler, if it exists
 					if (OnReceiveRawData != null)
 					{
-                        byte[] test = new byte[receivedBytes];
+                        byte[] abyRawData = new byte[receivedBytes];
                         for (int i=0; i<receivedBytes; ++i)
-							test[i] = data[i];
-                        OnReceiveRawData(this, (IPEndPoint)from, test);
+							abyRawData[i] = data[i];
+                        OnReceiveRawData(this, (IPEndPoint)from, abyRawData);
 					}
 
 					// received data from another host? ignore it
@@ -1306,7 +1306,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 							CEibnetIpMsg cMsg = new CEibnetIpMsg (newData);
 							
 							// check msg version
-							if (cMsg.Header.MsgHeaderVersion == 0x0610)
+							if (cMsg.Header.MsgHeaderVersion == EibnetIpMsgHeaderVersion.Header_1_0)
 							{
 								CEibnetIpMsgHeader10 head = ((CEibnetIpMsgHeader10)cMsg.Header);
 								switch(head.ServiceType)
@@ -1371,7 +1371,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                                             // The acknowledgement is built from the received
                                             // header and body, so it carries the channel id and
                                             // sequence number of the frame being acknowledged.
-                                            treq.Header = (CEibnetIpMsgHeader10)cMsg.Header;
+                                            treq.Header = cMsg.Header;
                                             treq.Body = (CTunnelingRequestBody)cMsg.Body;
 										
                                             CTunnelingAck tack = new CTunnelingAck (treq);
@@ -1482,7 +1482,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 										{
 											// send device configuration acknowledgment
 											CDeviceConfigurationRequest devcr = new CDeviceConfigurationRequest();
-											devcr.Header = (CEibnetIpMsgHeader10)cMsg.Header;
+											devcr.Header = cMsg.Header;
 											devcr.Body = (CDeviceConfigurationRequestBody)cMsg.Body;
 
 											CDeviceConfigurationAck devca = new CDeviceConfigurationAck (devcr);
@@ -1513,7 +1513,6 @@ namespace Cyteza.EibnetIp.CoreImpl
 
 									case SvcType.s_DeviceConfigurationAck:
                                         Log.InfoLog ("(DataReceiveThread) Received device configuration ACK");
-                                        CDeviceConfigurationAckBody DevConfigAckBody = (CDeviceConfigurationAckBody)cMsg.Body;
                                         // Any device configuration acknowledgement sets the event
                                         // without checking its sequence number or channel.
                                         m_ServiceAckEvent.Set();
@@ -1634,14 +1633,14 @@ namespace Cyteza.EibnetIp.CoreImpl
                         // incoming acknowledgements against its sequence number.
                         m_LastTunnelingRequest = TunReq;
 
-                        byte[] test = TunReq.ToProtocolRep();
+                        byte[] abyFrame = TunReq.ToProtocolRep();
 
                         if (Log.IsInfoLogEnabled())
-                            Log.InfoLog ("(Write) Transmitting telegram to " + ((IPEndPoint)m_localDataSocket.RemoteEndPoint).Address + ":" + ((IPEndPoint)m_localDataSocket.RemoteEndPoint).Port + ", telegram data = " + CBufferConvert.ToString(test));
+                            Log.InfoLog ("(Write) Transmitting telegram to " + ((IPEndPoint)m_localDataSocket.RemoteEndPoint).Address + ":" + ((IPEndPoint)m_localDataSocket.RemoteEndPoint).Port + ", telegram data = " + CBufferConvert.ToString(abyFrame));
 
-                        int res = m_localDataSocket.Send(test);
-                        if (res != test.Length)
-                            Log.ErrorLog ("(Write) Could not transmit all data: " + res + "/" + test.Length);
+                        int res = m_localDataSocket.Send(abyFrame);
+                        if (res != abyFrame.Length)
+                            Log.ErrorLog ("(Write) Could not transmit all data: " + res + "/" + abyFrame.Length);
 
 
 
@@ -1652,7 +1651,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 						{
 							Log.ErrorLog ("(Write) No ACK received, retransmitting telegram");
 
-							m_localDataSocket.Send(test);
+							m_localDataSocket.Send(abyFrame);
 							ok = m_ServiceAckEvent.WaitOne(Timeouts.TUNNELING_REQUEST_TIMEOUT * 1000, true);
 						}
 

@@ -77,8 +77,6 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
             CytezaInterfaceObjectType IOT = CytezaInterfaceObjectType.EibnetIpParameterObject;
             CytezaPropertyId PropId = CytezaPropertyId.PID_ADDITIONAL_INDIVIDUAL_ADDRESSES;
             DevicePropertyInfo Info = DevicePropertyInfoProvider.GetInfo(IOT, PropId);
-            PropertyData pd = new PropertyData();
-            pd.Info = Info;
             // A property missing from DeviceProperties yields a null result with no request sent.
             if (Info != null)
             {
@@ -91,7 +89,7 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                     tel.Data = _PropData;
                     // The count is taken big-endian from the first two value bytes. For example,
                     // 0x00 0x03 means 3 addresses, read at indices 1 to 3.
-                    int _IACount = Convert.ToInt32(tel.PropertyData[0]) * 256 + Convert.ToInt32(tel.PropertyData[1]);
+                    int _IACount = tel.PropertyData[0] * 256 + tel.PropertyData[1];
                     aIA = new IndivAddr[_IACount];
                     for (int i = 0; i < _IACount; i++)
                     {
@@ -106,10 +104,8 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                         aIA[i] = new IndivAddr();
                         // Each address is two big-endian value bytes. For example, 0x11 0x05 gives
                         // 0x1105.
-                        aIA[i].Address = Convert.ToUInt16((Convert.ToUInt16(elemTel.PropertyData[0]) * 256) + Convert.ToUInt16(elemTel.PropertyData[1]));
+                        aIA[i].Address = (ushort)(elemTel.PropertyData[0] * 256 + elemTel.PropertyData[1]);
                     }
-                    // pd is filled in but not returned. Only the address array reaches the caller.
-                    pd.Data = _PropData;
                 }
             }
             // Null if the property is not listed or the count or an address read timed out. Empty

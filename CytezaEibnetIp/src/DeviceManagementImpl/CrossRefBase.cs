@@ -33,11 +33,9 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
             { 
                 if ((m_abyData != null) && (m_abyData.Length >= 2))
                 {
-                    int Value=0;
                     // Big-endian, e.g. {0x01, 0x02} gives 258; extra bytes are ignored and shorter
                     // buffers read as 0.
-                    Value = Convert.ToInt32(m_abyData[0]) * 256 + Convert.ToInt32(m_abyData[1]);
-                    return (Value);
+                    return m_abyData[0] * 256 + m_abyData[1];
                 }
                 return (0);
             }
@@ -55,12 +53,9 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
             {
                 if ((m_abyData != null) && (m_abyData.Length >= 4))
                 {
-                    long Value=0;
                     // Big-endian, e.g. {0, 1, 0, 2} gives 65538; always non-negative.
-                    Value = Convert.ToInt64(m_abyData[0])*256*256*256 + Convert.ToInt64(m_abyData[1])*256*256 +
-                        Convert.ToInt64(m_abyData[2])*256 + Convert.ToInt64(m_abyData[3]);
-
-                    return (Value);
+                    return (long)m_abyData[0]*256*256*256 + m_abyData[1]*256*256 +
+                        m_abyData[2]*256 + m_abyData[3];
                 }
                 return (0);
             }
@@ -82,9 +77,7 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
             {
                 if ((m_abyData != null) && (m_abyData.Length >= 1))
                 {
-                    int Value = 0;
-                    Value = Convert.ToInt32(m_abyData[0]);
-                    return (Value);
+                    return m_abyData[0];
                 }
                 return (0);
             }

@@ -46,7 +46,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
             m_groupEP = new IPEndPoint(m_RoutingMulticastAddress, Constants.EibnetMCPort);
             IPAddress LocalIfAddr = m_LocalInterfaceAddress;
             // Loopback means no usable interface was found. Joining the group on it is refused.
-            if (!(LocalIfAddr.Equals(IPAddress.Parse("127.0.0.1"))))
+            if (!(LocalIfAddr.Equals(IPAddress.Loopback)))
             {
 
                 m_RoutingSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -140,9 +140,8 @@ namespace Cyteza.EibnetIp.RoutingImpl
                     // Receive a datagram and store the source address.
                     cbBytesRecvd = m_RoutingSocket.ReceiveFrom(abyData, ref RemoteEP);
                 }
-                catch (SocketException e)
+                catch (SocketException)
                 {
-                    e.ToString();
                     cbBytesRecvd = 0;
                     Thread.Sleep(1);
                 }
