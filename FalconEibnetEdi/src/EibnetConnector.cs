@@ -726,7 +726,7 @@ namespace FalconEibnetEdi
 									// 0x11 and 0x05 give 0x1105. The cache is updated only after
 									// WriteProperty is confirmed, so a failed write keeps the old
 									// value and is reported.
-									if (dmGateway.WriteProperty(0x35, 1, 1, (UInt16)(bMsgData[5]<<8 | bMsgData[6])) == null)
+									if (dmGateway.WriteProperty((byte)CytezaPropertyId.PID_ADDITIONAL_INDIVIDUAL_ADDRESSES, 1, 1, (UInt16)(bMsgData[5]<<8 | bMsgData[6])) == null)
 									{
 										return DeviceWriteError.GeneralError;
 									}

@@ -18,7 +18,7 @@ namespace FalconEibnetEdi
         /// <summary>
         /// This HRESULT is not used by the members shown here.
         /// </summary>
-        private const uint FALCON_E_BUSMONMODE_NOT_SUPPORTED_BY_EDI = (uint)0xC0042A4B;
+        private const uint FALCON_E_BUSMONMODE_NOT_SUPPORTED_BY_EDI = 0xC0042A4B;
 
         /// <summary>
         /// Shares one EibnetConnector among all EibnetEdi instances that open the same endpoint.

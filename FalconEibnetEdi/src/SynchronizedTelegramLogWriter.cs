@@ -18,7 +18,7 @@ namespace FalconEibnetEdi
 		private string _filename = "C:\\";
 		private Mutex  _mutex    = null;
 
-		public SynchronizedTelegramLogWriter(EibnetConnector theThis)
+		public SynchronizedTelegramLogWriter(EibnetConnector connector)
 		{
 			IntPtr theIUnknown = new IntPtr(0);
 			try
@@ -36,7 +36,7 @@ namespace FalconEibnetEdi
 				{
 				}
 
-				theIUnknown = Marshal.GetIUnknownForObject(theThis);
+				theIUnknown = Marshal.GetIUnknownForObject(connector);
 
 				// Eight hex digits of the COM identity pointer (its low 32 bits on a 64-bit runtime)
 				// give one file per connector object, e.g. Telegrams_0012ab40.hlg.
@@ -48,10 +48,10 @@ namespace FalconEibnetEdi
 				// it's less error prone to parse the path string
 				// prefixed by EIBA-fsync-
 
-				string EibaReg = _filename.Replace("\\","/");
+				string mutexPath = _filename.Replace("\\","/");
 				// Mutex names treat backslash as a namespace separator, so slashes keep the path
 				// usable in the name.
-				string mutexName = String.Format("EIBA-fsync-{0}", EibaReg);
+				string mutexName = String.Format("EIBA-fsync-{0}", mutexPath);
 				_mutex = new Mutex( false, mutexName );
 			}
 			finally
